@@ -178,7 +178,7 @@ namespace melinked_data
                             s = File.ReadAllText(_localtmp);
                             break;
                         case RESULT_FORMATS.rdfxml:
-                            SparqlRdfWriter rdfw = new SparqlRdfWriter();
+                            SparqlRdfWriter rdfw = new SparqlRdfWriter(new RdfXmlWriter());
                             rdfw.Save(results, _localtmp);
                             s = File.ReadAllText(_localtmp);
 
@@ -231,7 +231,7 @@ namespace melinked_data
                         s = File.ReadAllText(_localtmp);
                         break;
                     case RESULT_FORMATS.rdfxml:
-                        SparqlRdfWriter rdfw = new SparqlRdfWriter();
+                        SparqlRdfWriter rdfw = new SparqlRdfWriter(new RdfXmlWriter());
                         rdfw.Save(r, _localtmp);
                         s = File.ReadAllText(_localtmp);
                         break;
