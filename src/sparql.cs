@@ -256,17 +256,17 @@ namespace melinked_data
                             f2 = RESULT_FORMATS.json;
                             // Formats other than xml request json, and Item4 reports which one was
                             // asked for.
-                            pHeaders.Add("Accept", "application/sparql-result+json");
+                            pHeaders.Add("Accept", "application/sparql-results+json");
                         }
                         else if (f == RESULT_FORMATS.xml)
                         {
-                            pHeaders.Add("Accept", "application/sparql-result+xml");
+                            pHeaders.Add("Accept", "application/sparql-results+xml");
                             f2 = RESULT_FORMATS.xml;
                         }
                         else
                         {
                             f2 = RESULT_FORMATS.json;
-                            pHeaders.Add("Accept", "application/sparql-result+json");
+                            pHeaders.Add("Accept", "application/sparql-results+json");
                         }
 
                         // The query is percent-encoded into a GET query string, and .Result blocks
@@ -296,17 +296,17 @@ namespace melinked_data
                     if (f == RESULT_FORMATS.json)
                     {
                         f2 = RESULT_FORMATS.json;
-                        pHeaders.Add("Accept", "application/sparql-result+json");
+                        pHeaders.Add("Accept", "application/sparql-results+json");
                     }
                     else if (f == RESULT_FORMATS.xml)
                     {
-                        pHeaders.Add("Accept", "application/sparql-result+xml");
+                        pHeaders.Add("Accept", "application/sparql-results+xml");
                         f2 = RESULT_FORMATS.xml;
                     }
                     else
                     {
                         f2 = RESULT_FORMATS.json;
-                        pHeaders.Add("Accept", "application/sparql-result+json");
+                        pHeaders.Add("Accept", "application/sparql-results+json");
                     }
 
                     ss = clh.GetUrlString(
@@ -315,8 +315,9 @@ namespace melinked_data
 
                     b = true;
                 }
-                catch
+                catch (Exception ex)
                 {
+                    LastError = ex.ToString();
                     s = "";
                     ss = "";
                     b = false;

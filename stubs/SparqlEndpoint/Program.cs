@@ -1,6 +1,7 @@
 // Stand-in for a public SPARQL endpoint, which can't be reached from here: it loads an RDF file into
 // a dotNetRDF graph and answers each GET ?query=... on http://127.0.0.1:PORT/ with that query's
-// results, SPARQL Results JSON when the Accept header mentions json, else SPARQL Results XML.
+// results, SPARQL Results JSON when the Accept header names application/sparql-results+json, else
+// SPARQL Results XML.
 // A failed query gets status 400 with the error text.
 // dotnet run --project stubs/SparqlEndpoint -- FILE PORT
 using System;
@@ -48,7 +49,7 @@ public static class SparqlEndpoint
         try
         {
             SparqlResultSet results = (SparqlResultSet)g.ExecuteQuery(ctx.Request.QueryString["query"]);
-            if ((ctx.Request.Headers["Accept"] ?? "").Contains("json"))
+            if ((ctx.Request.Headers["Accept"] ?? "").Contains("application/sparql-results+json"))
             {
                 response.ContentType = "application/sparql-results+json";
                 new SparqlJsonWriter().Save(results, output);

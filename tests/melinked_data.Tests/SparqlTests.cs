@@ -103,12 +103,16 @@ namespace melinked_data.Tests
             Assert.Contains("Moby Dick", t.Item1);
         }
 
-        [Fact]
-        public void UnformattedRemoteResultFallsBackToTheRawBody()
+        // turtle can't be formatted; a query over 2048 characters is POSTed by dotNetRDF, which the
+        // stand-in doesn't take, so the library query throws.
+        [Theory]
+        [InlineData(sparql.RESULT_FORMATS.turtle, 0)]
+        [InlineData(sparql.RESULT_FORMATS.json, 2100)]
+        public void UnformattedOrFailedRemoteResultFallsBackToTheRawBody(sparql.RESULT_FORMATS f, int padding)
         {
             int port = FreePort();
             using HttpListener endpoint = SparqlEndpoint.Start(Write(Data), port);
-            var t = sp.SqarqlRequest(new Uri("http://127.0.0.1:" + port + "/sparql"), Select, sparql.RESULT_FORMATS.turtle);
+            var t = sp.SqarqlRequest(new Uri("http://127.0.0.1:" + port + "/sparql"), Select + " #" + new string('x', padding), f);
             Assert.Equal("", t.Item1);
             Assert.True(t.Item2);
             Assert.Contains("\"value\": \"Emma\"", t.Item3);
