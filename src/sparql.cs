@@ -272,7 +272,7 @@ namespace melinked_data
                         // The query is percent-encoded into a GET query string, and .Result blocks
                         // until the response arrives.
                         ss = clh.GetUrlString(
-                            ((BaseEndpoint)endpoint).Uri.OriginalString + "?query=" + Uri.EscapeDataString(query),
+                            endpoint.Uri.OriginalString + "?query=" + Uri.EscapeDataString(query),
                             "MarcEdit 7.2", pHeaders).Result;
                         b = true;
                     }
@@ -310,7 +310,7 @@ namespace melinked_data
                     }
 
                     ss = clh.GetUrlString(
-                        ((BaseEndpoint)endpoint).Uri.OriginalString + "?query=" + Uri.EscapeDataString(query),
+                        endpoint.Uri.OriginalString + "?query=" + Uri.EscapeDataString(query),
                         "MarcEdit 7.2", pHeaders).Result;
 
                     b = true;
