@@ -148,20 +148,20 @@ namespace melinked_data
             return t;
         }
 
-        private Tuple<string,bool,string,RESULT_FORMATS> ResolveLocalFile(string uri, string query, RESULT_FORMATS f, string _localtmp)
+        private Tuple<string,bool,string,RESULT_FORMATS> ResolveLocalFile(string sfilename, string query, RESULT_FORMATS f, string _localtmp)
         {
             String s = "";
             String ss = "";
             bool b = false;
             RESULT_FORMATS f2 = RESULT_FORMATS.none;
 
-            if (_pLoadedTripleStores.ContainsKey(uri))
+            if (_pLoadedTripleStores.ContainsKey(sfilename))
             {
                 try
                 {
                     // The cast requires a SELECT or ASK query; a graph-returning query throws and
                     // only sets LastError.
-                    SparqlResultSet results = (SparqlResultSet)((IGraph)_pLoadedTripleStores[uri]).ExecuteQuery(query);
+                    SparqlResultSet results = (SparqlResultSet)((IGraph)_pLoadedTripleStores[sfilename]).ExecuteQuery(query);
                     // turtle, ntriple and none match no case, so they return an empty string.
                     switch (f)
                     {
